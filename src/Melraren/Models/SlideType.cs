@@ -1,0 +1,8 @@
+namespace Melraren.Models;
+
+public enum SlideType
+{
+    Image,
+
+    Video
+}
