@@ -28,10 +28,10 @@ public partial class SettingsWindow : Window
 
     private void LoadFromConfig()
     {
-        RoleCombo.SelectedIndex = _config.Role != AppRole.HotkeyManager ? 1 : 0;
+        RoleCombo.SelectedIndex = _config.Role != AppRole.Standalone ? 1 : 0;
         StartSlideshowCheck.IsChecked = _config.StartSlideshowOnLaunch;
         var startupMode = StartupService.CurrentMode();
-        RunAtStartupCheck.IsChecked = startupMode != StartupMode.Off;
+        RunAtStartupCheck.IsChecked = startupMode != StartupMode.None;
         ElevatedStartupCheck.IsChecked = startupMode == StartupMode.Elevated;
         ContentFolderBox.Text = _config.ContentFolder;
         DurationBox.Text = _config.DefaultSlideDurationSeconds.ToString();
@@ -218,7 +218,7 @@ public partial class SettingsWindow : Window
             return false;
         }
 
-        _config.Role = RoleCombo.SelectedIndex == 0 ? AppRole.HotkeyManager : AppRole.Slideshow;
+        _config.Role = RoleCombo.SelectedIndex == 0 ? AppRole.Standalone : AppRole.Presenter;
         _config.StartSlideshowOnLaunch = StartSlideshowCheck.IsChecked == true;
         _config.ContentFolder = ContentFolderBox.Text.Trim();
         _config.DefaultSlideDurationSeconds = seconds;
@@ -249,7 +249,7 @@ public partial class SettingsWindow : Window
         // flags; this block handles the side-effect.
         string? startupNotice = null;
         var wantsStartup = RunAtStartupCheck.IsChecked == true;
-        var wantsMode = !wantsStartup ? StartupMode.Off
+        var wantsMode = !wantsStartup ? StartupMode.None
                       : ElevatedStartupCheck.IsChecked == true ? StartupMode.Elevated
                       : StartupMode.Standard;
         var currentMode = StartupService.CurrentMode();
@@ -265,7 +265,7 @@ public partial class SettingsWindow : Window
             else
             {
                 ShowNotice("Startup registration was not changed (admin prompt declined or failed - see the diagnostics log). Other settings were saved.", warning: true);
-                RunAtStartupCheck.IsChecked = currentMode != StartupMode.Off;
+                RunAtStartupCheck.IsChecked = currentMode != StartupMode.None;
                 ElevatedStartupCheck.IsChecked = currentMode == StartupMode.Elevated;
             }
         }
