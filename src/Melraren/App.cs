@@ -25,6 +25,7 @@ public partial class App : Application
     private bool _shuttingDown;
     private UpdateService _updateService = new(string.Empty);
     private CloudSyncService? _cloudSync;
+    private ISlideSyncService? _slideSync;
     private SettingsWindow? _settingsWindow;
     private Velopack.UpdateInfo? _stagedInfo;
     private string _stagedVersion = "";
@@ -176,7 +177,24 @@ public partial class App : Application
         }
 
         _updateService = new UpdateService(config.UpdateFeedUrl);
+        StartSlideSync();
         BuildTrayMenu();
+    }
+
+    /// <summary>
+    /// Google Slides sync per the GoogleSync settings: a link-shared deck ("PublicLink") or the
+    /// Slides API. Its playlist.json reaches the slideshow through the content folder's watcher.
+    /// </summary>
+    private void StartSlideSync()
+    {
+        _slideSync?.Dispose();
+        _slideSync = null;
+        if (!_config.GoogleSync.Enabled) return;
+
+        _slideSync = _config.GoogleSync.Mode == "PublicLink"
+            ? new PublicSlidesSyncService(_config.GoogleSync, _config.EffectiveContentFolder)
+            : new GoogleSlidesSyncService(_config.GoogleSync, _config.EffectiveContentFolder);
+        _slideSync.StartPolling();
     }
 
     private static Dictionary<HotkeyAction, HotkeyBinding> ParseHotkeyBindings(HotkeySettings settings)
@@ -223,7 +241,7 @@ public partial class App : Application
         }
         else
         {
-            menu.Items.Add(MakeItem("Restart slideshow", StopSlideshow, "\uE72C"));
+            menu.Items.Add(MakeItem("Restart slideshow", RestartSlideshowFromCloud, "\uE72C"));
             menu.Items.Add(new System.Windows.Controls.Separator());
         }
 
@@ -574,6 +592,7 @@ public partial class App : Application
         _keyboardHook?.Dispose();
         _presentation?.Dispose();
         _cloudSync?.Dispose();
+        _slideSync?.Dispose();
         _slideshowWindow?.Close();
         _trayIcon?.Dispose();
         Log.Info("Melraren exited cleanly.");

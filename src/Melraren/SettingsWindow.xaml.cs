@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
         ElevatedStartupCheck.IsChecked = startupMode == StartupMode.Elevated;
         ContentFolderBox.Text = _config.ContentFolder;
         DurationBox.Text = _config.DefaultSlideDurationSeconds.ToString();
-        MonitorCombo.SelectedIndex = (int)_config.SlideshowMonitor;
+        MonitorCombo.SelectedIndex = _config.SlideshowMonitor == SlideshowMonitor.Primary ? 0 : 1;
         MuteVideosCheck.IsChecked = _config.MuteAllVideos;
 
         // Recorded as pixels (2160/1440/1080) but surfaced as the familiar resolution tier,
@@ -222,7 +222,7 @@ public partial class SettingsWindow : Window
         _config.StartSlideshowOnLaunch = StartSlideshowCheck.IsChecked == true;
         _config.ContentFolder = ContentFolderBox.Text.Trim();
         _config.DefaultSlideDurationSeconds = seconds;
-        _config.SlideshowMonitor = (SlideshowMonitor)MonitorCombo.SelectedIndex;
+        _config.SlideshowMonitor = MonitorCombo.SelectedIndex == 0 ? SlideshowMonitor.Primary : SlideshowMonitor.Secondary;
         _config.MuteAllVideos = MuteVideosCheck.IsChecked == true;
         _config.GoogleSync.RenderHeightPixels = RenderHeightCombo.SelectedIndex switch
         { 0 => 1080, 1 => 1440, _ => 2160 };
