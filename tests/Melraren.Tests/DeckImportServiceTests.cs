@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using Melraren.Models;
 using Melraren.Services;
@@ -8,30 +7,10 @@ namespace Melraren.Tests;
 
 public class DeckImportServiceTests
 {
-    /// <summary>Writes a minimal two-page PDF (text, xref offsets computed here).</summary>
     private static string WriteTwoPagePdf(string folder)
     {
-        var objects = new[]
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] >>",
-        };
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-
         var path = Path.Combine(folder, "deck.pdf");
-        File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+        File.WriteAllBytes(path, TestPdf.TwoPages());
         return path;
     }
 
@@ -39,7 +18,7 @@ public class DeckImportServiceTests
         JsonSerializer.Deserialize<PlaylistManifest>(File.ReadAllText(path))!;
 
     [Fact]
-    public async Task Two_page_pdf_imports_to_two_slides_and_becomes_the_playlist()
+    public async Task TwoPagePdfImportsToTwoSlidesAndBecomesThePlaylist()
     {
         var content = TestSetup.NewFolder();
         var pdf = WriteTwoPagePdf(TestSetup.NewFolder());
@@ -64,7 +43,7 @@ public class DeckImportServiceTests
     }
 
     [Fact]
-    public async Task ActivateCachedDeck_switches_back_and_refuses_a_deck_whose_files_are_gone()
+    public async Task ActivateCachedDeckSwitchesBackAndRefusesADeckWhoseFilesAreGone()
     {
         var content = TestSetup.NewFolder();
         var pdf = WriteTwoPagePdf(TestSetup.NewFolder());

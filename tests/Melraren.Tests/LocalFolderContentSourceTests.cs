@@ -16,7 +16,7 @@ public class LocalFolderContentSourceTests
     }
 
     [Fact]
-    public async Task Folder_scan_gives_top_level_media_by_name_then_cloud_videos()
+    public async Task FolderScanGivesTopLevelMediaByNameThenCloudVideos()
     {
         var folder = TestSetup.NewFolder();
         var b = Touch(folder, "b.png");
@@ -37,7 +37,7 @@ public class LocalFolderContentSourceTests
     }
 
     [Fact]
-    public async Task Playlist_wins_over_the_folder_scan_and_skips_missing_files()
+    public async Task PlaylistWinsOverTheFolderScanAndSkipsMissingFiles()
     {
         var folder = TestSetup.NewFolder();
         Touch(folder, "loose.png");
@@ -66,7 +66,7 @@ public class LocalFolderContentSourceTests
     }
 
     [Fact]
-    public async Task DeckChanged_fires_when_a_file_is_added_under_the_folder()
+    public async Task DeckChangedFiresWhenAFileIsAddedUnderTheFolder()
     {
         var folder = TestSetup.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "decks", "d"));
