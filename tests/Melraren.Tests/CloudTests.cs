@@ -80,20 +80,37 @@ public sealed class CloudTests : IAsyncLifetime
             (me.Device!.Id, me.Device.Name, me.Device.Practice, me.Device.Plan));
     }
 
+    [Fact]
+    public async Task UnpairedScreensTokenIsRefusedAfterwards()
+    {
+        var (config, id) = await PairedScreenAsync();
+        var api = new MelrarenApiClient(config.Cloud.DeviceToken);   // as SettingsWindow.Unpair_Click
+
+        await api.UnpairSelfAsync();
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(api.GetMeAsync);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.True((await Device(id)).GetProperty("revoked").GetBoolean());
+    }
+
     // ---- heartbeat (CloudSyncService.Start) ----
 
     [Fact]
-    public async Task HeartbeatSeedsSettingsThenAppliesCadenceCommandLabelsAndManagedSettings()
+    public async Task HeartbeatSeedsSettingsThenAppliesCadenceCommandsEventsLabelsAndManagedSettings()
     {
         var (config, id) = await PairedScreenAsync();
         await Dash(HttpMethod.Put, $"dashboard/devices/{id}/heartbeat", new { seconds = 10 });
         await Dash(HttpMethod.Put, $"dashboard/devices/{id}/labels", new[] { new { fingerprint = "F00D", labels = new[] { "Intro", "Prices" } } });
         var commandId = (await Dash(HttpMethod.Post, $"dashboard/devices/{id}/commands", new { type = "restart_slideshow" }))
             .GetProperty("id").GetString();
+        await Dash(HttpMethod.Post, $"dashboard/devices/{id}/commands", new { type = "upload_logs" });
         using var sync = new CloudSyncService(config);
         int restarts = 0, managedChanges = 0;
         sync.RestartSlideshowRequested += () => Interlocked.Increment(ref restarts);
         sync.ManagedSettingsChanged += () => Interlocked.Increment(ref managedChanges);
+        sync.QueueEvent("ERROR", "Disk full");
+        sync.QueueEvent("ERROR", "Disk full");   // a repeat is dropped
+        sync.QueueEvent("WARN", "Slow network");
         sync.Start();
 
         // First heartbeat: the server has no settings yet, so the screen seeds its own values.
@@ -102,12 +119,17 @@ public sealed class CloudTests : IAsyncLifetime
         {
             device = await Device(id);
             return device.GetProperty("seed").ValueKind == JsonValueKind.Object
-                && device.GetProperty("acked_commands").GetArrayLength() == 1
+                && device.GetProperty("acked_commands").GetArrayLength() == 2
+                && device.GetProperty("log_text").GetString() is { Length: > 0 }
+                && device.GetProperty("events").GetArrayLength() > 0
                 && File.Exists(Path.Combine(config.EffectiveContentFolder, "slide_labels.json"));
-        }, "the first heartbeat's seed, command ack and labels");
+        }, "the first heartbeat's seed, command acks, log, events and labels");
         Assert.Equal(8, device.GetProperty("seed").GetProperty("slide_seconds").GetInt32());
         Assert.True(device.GetProperty("seed").GetProperty("mute_videos").GetBoolean());
         Assert.Equal(commandId, device.GetProperty("acked_commands")[0].GetString());
+        Assert.Contains("Remote command received: upload_logs", device.GetProperty("log_text").GetString());
+        Assert.Equal(new[] { "Disk full", "Slow network" },
+            device.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("message").GetString()));
         Assert.Equal(new[] { "Intro", "Prices" }, new SlideLabelStore(config.EffectiveContentFolder).GetLabels("F00D"));
 
         // Second heartbeat, on the server's 10 s cadence instead of the default 15 s.
@@ -121,6 +143,25 @@ public sealed class CloudTests : IAsyncLifetime
         Assert.Equal(1, managedChanges);
         Assert.InRange(gap.TotalSeconds, 9, 13);
         Assert.Equal(1, restarts);   // acked once, run once
+    }
+
+    [Fact]
+    public async Task FatalCrashIsReportedWithTheLogTail()
+    {
+        var (config, id) = await PairedScreenAsync();
+        using var sync = new CloudSyncService(config);
+        CrashGuard.FatalReporter = sync.ReportFatalAsync;   // as App joins them
+        try
+        {
+            CrashGuard.HandleFatal(new InvalidOperationException("render loop died"), "AppDomain");
+        }
+        finally { CrashGuard.FatalReporter = null; }
+
+        var device = await Device(id);
+        var fatal = device.GetProperty("events")[0];
+        Assert.Equal("FATAL", fatal.GetProperty("level").GetString());
+        Assert.StartsWith("[AppDomain] System.InvalidOperationException: render loop died", fatal.GetProperty("message").GetString());
+        Assert.Contains("FATAL [AppDomain]", device.GetProperty("log_text").GetString());
     }
 
     [Fact]
