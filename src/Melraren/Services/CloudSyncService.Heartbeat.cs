@@ -48,26 +48,21 @@ public sealed partial class CloudSyncService
         try { await _gate.WaitAsync(); }
         catch (ObjectDisposedException) { return; }   // the service was disposed meanwhile
 
+        var deck = _assignedDeck;
         try
         {
-            var deck = _assignedDeck;
             if (!CloudAllowed() || deck?.SourceType is not ("google_drive" or "pdf")) return;
 
             var folder = _config.EffectiveContentFolder;
-            try
-            {
-                await CloudDeckSyncService.SyncDeckAsync(_api, deck, folder, _config.GoogleSync.RenderHeightPixels,
-                    Report, (state, progress, error) => SetContentStatus(deck.Id, deck.Rev, state, progress, error));
-                await CloudDeckSyncService.SyncMediaAsync(_api, deck, folder, Report);
-            }
-            catch (Exception ex)
-            {
-                SetContentStatus(deck.Id, deck.Rev, "error", null, ex.Message);
-                Log.Error($"[Cloud] Syncing deck '{deck.Name}' failed - the slideshow keeps its cached content", ex);
-                StatusChanged?.Invoke("Cloud sync failed: " + ex.Message);
-            }
+            await CloudDeckSyncService.SyncDeckAsync(_api, deck, folder, _config.GoogleSync.RenderHeightPixels,
+                Report, (state, progress, error) => SetContentStatus(deck.Id, deck.Rev, state, progress, error));
+            await CloudDeckSyncService.SyncMediaAsync(_api, deck, folder, Report);
         }
-        catch (Exception ex) { Log.Error("[Cloud] Content refresh failed", ex); }
+        catch (Exception ex)
+        {
+            if (deck is not null) SetContentStatus(deck.Id, deck.Rev, "error", null, ex.Message);
+            Log.Error($"[Cloud] Syncing deck '{deck?.Name}' failed - the slideshow keeps its cached content", ex);
+        }
         finally
         {
             try { _gate.Release(); }
