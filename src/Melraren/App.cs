@@ -23,6 +23,8 @@ public partial class App : Application
     private SlideshowWindow? _slideshowWindow;
     private JumpPanelWindow? _jumpPanel;
     private bool _shuttingDown;
+    // Set by "Stop slideshow" and the emergency stop: no respawn until something starts the slideshow.
+    private bool _stoppedByUser;
     private UpdateService _updateService = new(string.Empty);
     private CloudSyncService? _cloudSync;
     private ISlideSyncService? _slideSync;
@@ -150,6 +152,7 @@ public partial class App : Application
     private void ApplyConfig(AppConfig config)
     {
         _config = config;
+        _cloudSync?.UseConfig(config);
 
         if (config.Role == AppRole.Standalone)
         {
@@ -157,7 +160,8 @@ public partial class App : Application
             if (_keyboardHook is null)
             {
                 _keyboardHook = new KeyboardHookService();
-                _keyboardHook.HotkeyPressed += OnHotkey;
+                // Run the action after the hook callback has returned: a slow one would get the hook removed.
+                _keyboardHook.HotkeyPressed += action => Dispatcher.BeginInvoke(() => OnHotkey(action));
                 if (!_keyboardHook.Start())
                 {
                     // Unattended kiosk with no working keyboard hook = stuck in mirror with
@@ -311,6 +315,7 @@ public partial class App : Application
     private void EmergencyStop()
     {
         Log.Warn("EMERGENCY STOP hotkey pressed - closing slideshow and releasing all locks.");
+        _stoppedByUser = true;
         try { _jumpPanel?.Close(); } catch (Exception ex) { Log.Error("Emergency: closing panel failed", ex); }
         try { _slideshowWindow?.Close(); } catch (Exception ex) { Log.Error("Emergency: closing slideshow failed", ex); }
         _presentation?.ExitPresentMode();
@@ -340,6 +345,7 @@ public partial class App : Application
 
     private void StartSlideshow()
     {
+        _stoppedByUser = false;
         if (_slideshowWindow is not null) return;
 
         var source = new LocalFolderContentSource(
@@ -359,6 +365,7 @@ public partial class App : Application
     /// </summary>
     private void StopSlideshow()
     {
+        _stoppedByUser = true;
         _slideshowWindow?.Close();
     }
 
@@ -374,7 +381,7 @@ public partial class App : Application
             // A Standalone screen respawns on its own through OnSlideshowClosed;
             // a Presenter screen gets re-created here after a short beat.
             var isPresenter = _config.Role == AppRole.Presenter;
-            StopSlideshow();
+            _slideshowWindow.Close();
             if (isPresenter)
             {
                 // Let the close settle before re-creating, or the new window can
@@ -425,7 +432,7 @@ public partial class App : Application
             timer.Tick += (_, _) =>
             {
                 timer.Stop();
-                if (!_shuttingDown && _slideshowWindow is null)
+                if (!_shuttingDown && !_stoppedByUser && _slideshowWindow is null)
                 {
                     StartSlideshow();
                 }

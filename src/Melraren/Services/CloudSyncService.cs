@@ -14,7 +14,7 @@ public sealed partial class CloudSyncService : IDisposable
     /// <summary>Default heartbeat cadence; the server (heartbeat_seconds) can change it at runtime.</summary>
     private static readonly TimeSpan DefaultHeartbeat = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan OfflineGrace = TimeSpan.FromDays(14);
-    private readonly AppConfig _config;
+    private AppConfig _config;
     private readonly MelrarenApiClient _api;
     private System.Threading.Timer? _heartbeatTimer;
     private System.Threading.Timer? _contentTimer;
@@ -92,6 +92,9 @@ public sealed partial class CloudSyncService : IDisposable
         _config = config;
         _api = new MelrarenApiClient(config.Cloud.DeviceToken);
     }
+
+    /// <summary>Works on <paramref name="config"/> from now on: the config the app runs with.</summary>
+    public void UseConfig(AppConfig config) => _config = config;
 
     public bool IsActivated => !string.IsNullOrEmpty(_config.Cloud.DeviceToken);
 
