@@ -29,6 +29,7 @@ public partial class SlideshowWindow : Window
     private MediaPlayer? _mediaPlayer;
     private Media? _currentMedia;
     private bool _vlcReady;
+    private bool _vlcFailed;
     private long _pendingSeekMs;
     // HWND of this window, captured after Source is initialised.
     private IntPtr _hwnd;
@@ -145,6 +146,11 @@ public partial class SlideshowWindow : Window
             // A stray DLL / unsupported platform / missing runtime component shouldn't take the
             // whole app down - image slides still work fine without video.
             Log.Error("LibVLC initialization failed - videos will be skipped", ex);
+            _vlcFailed = true;
+            if (!_closed && _deck.Count > 0 && _deck[_currentIndex].Type == SlideType.Video)
+            {
+                ShowCurrentSlide();
+            }
         }
     }
 
@@ -478,6 +484,14 @@ public partial class SlideshowWindow : Window
         {
             if (!_vlcReady)
             {
+                // LibVLC failed to start: skip the video, unless the deck has no image slide to
+                // move on to.
+                if (_vlcFailed && !_isPaused && _deck.Exists(s => s.Type == SlideType.Image))
+                {
+                    AdvanceToNextSlide();
+                    return;
+                }
+
                 // LibVLC hasn't finished initialising yet. Show a blank video surface rather than
                 // crashing on a null player; once LibVLC is ready this slide is shown again.
                 SlideImage.Visibility = Visibility.Collapsed;
