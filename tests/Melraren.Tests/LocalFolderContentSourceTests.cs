@@ -66,7 +66,7 @@ public class LocalFolderContentSourceTests
     }
 
     [Fact]
-    public async Task DeckChangedFiresWhenAFileIsAddedUnderTheFolder()
+    public async Task DeckChangedFiresWhenAFileIsAddedButNotWhenLabelsAreSaved()
     {
         var folder = TestSetup.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "decks", "d"));
@@ -74,8 +74,11 @@ public class LocalFolderContentSourceTests
 
         using var source = new LocalFolderContentSource(folder, 8, muteAllVideos: false);
         source.DeckChanged += () => changed.TrySetResult();
-        Touch(folder, "decks/d/slide_001.png");
+        new SlideLabelStore(folder).SetLabels("FP", new[] { "xray" });
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        Assert.False(changed.Task.IsCompleted);
 
+        Touch(folder, "decks/d/slide_001.png");
         Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(TimeSpan.FromSeconds(10))));
     }
 }

@@ -11,7 +11,8 @@ namespace Melraren.Services;
 /// <summary>
 /// The slideshow's deck from the content folder: the items of playlist.json when there is one,
 /// else the images and videos at the folder's top level by name; then the cloud deck's videos in
-/// extras/cloud. Raises <see cref="DeckChanged"/> when anything under the folder changes.
+/// extras/cloud. Raises <see cref="DeckChanged"/> when anything under the folder changes but the
+/// slide labels file.
 /// </summary>
 public sealed class LocalFolderContentSource : IContentSource, IDisposable
 {
@@ -123,7 +124,12 @@ public sealed class LocalFolderContentSource : IContentSource, IDisposable
         });
     }
 
-    private void OnFolderChanged(object sender, FileSystemEventArgs e) => DeckChanged?.Invoke();
+    private void OnFolderChanged(object sender, FileSystemEventArgs e)
+    {
+        // SlideLabelStore's writes (labels file and its temp file) don't change the deck.
+        if (e.Name is "slide_labels.json" or "slide_labels.json.tmp") return;
+        DeckChanged?.Invoke();
+    }
 
     /// <summary>Stops watching the folder.</summary>
     public void Dispose()
