@@ -23,14 +23,6 @@ public static class NativeMethods
         public int Bottom;
     }
 
-    /// <summary>Win32 POINTL.</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct POINTL
-    {
-        public int X;
-        public int Y;
-    }
-
     /// <summary>MONITORINFOEXW: set <see cref="cbSize"/> to its marshalled size before the call.</summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct MONITORINFOEX
@@ -41,43 +33,6 @@ public static class NativeMethods
         public uint dwFlags;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public string szDevice;
-    }
-
-    /// <summary>DEVMODEW, display-device layout (220 bytes); set <see cref="dmSize"/> before the call.</summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct DEVMODE
-    {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string dmDeviceName;
-        public ushort dmSpecVersion;
-        public ushort dmDriverVersion;
-        public ushort dmSize;
-        public ushort dmDriverExtra;
-        public uint dmFields;
-        public POINTL dmPosition;
-        public uint dmDisplayOrientation;
-        public uint dmDisplayFixedOutput;
-        public short dmColor;
-        public short dmDuplex;
-        public short dmYResolution;
-        public short dmTTOption;
-        public short dmCollate;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string dmFormName;
-        public ushort dmLogPixels;
-        public uint dmBitsPerPel;
-        public uint dmPelsWidth;
-        public uint dmPelsHeight;
-        public uint dmDisplayFlags;
-        public uint dmDisplayFrequency;
-        public uint dmICMMethod;
-        public uint dmICMIntent;
-        public uint dmMediaType;
-        public uint dmDitherType;
-        public uint dmReserved1;
-        public uint dmReserved2;
-        public uint dmPanningWidth;
-        public uint dmPanningHeight;
     }
 
     // -------- delegates ------------------------------------------------------
@@ -120,9 +75,8 @@ public static class NativeMethods
     public const uint SWP_NOACTIVATE = 0x0010;
     public const uint SWP_SHOWWINDOW = 0x0040;
 
-    // Monitors and display modes
+    // Monitors
     public const uint MONITORINFOF_PRIMARY = 0x00000001;
-    public const int ENUM_CURRENT_SETTINGS = -1;
 
     // Display configuration (SetDisplayConfig / QueryDisplayConfig)
     public const uint SDC_TOPOLOGY_CLONE = 0x00000002;
@@ -220,10 +174,6 @@ public static class NativeMethods
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool GetMonitorInfo(IntPtr hMonitor, ref MONITORINFOEX lpmi);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool EnumDisplaySettings(string lpszDeviceName, int iModeNum, ref DEVMODE lpDevMode);
 
     /// <summary>Returns a Win32 error code (<see cref="ERROR_SUCCESS"/> on success).</summary>
     [DllImport("user32.dll")]

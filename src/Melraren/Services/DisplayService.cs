@@ -11,7 +11,7 @@ namespace Melraren.Services;
 /// </summary>
 public static class DisplayService
 {
-    /// <summary>One attached monitor, in physical pixels.</summary>
+    /// <summary>One attached monitor, in the process's window coordinates.</summary>
     public sealed class MonitorRect
     {
         public MonitorRect(string deviceName, NativeMethods.RECT bounds, bool isPrimary)
@@ -24,7 +24,7 @@ public static class DisplayService
         /// <summary>GDI device name, e.g. <c>\\.\DISPLAY2</c>.</summary>
         public string DeviceName { get; }
 
-        /// <summary>Physical-pixel bounds on the virtual desktop.</summary>
+        /// <summary>Bounds on the virtual desktop, as SetWindowPos takes them.</summary>
         public NativeMethods.RECT Bounds { get; }
 
         public bool IsPrimary { get; }
@@ -78,9 +78,8 @@ public static class DisplayService
         SetTopology(NativeMethods.SDC_TOPOLOGY_EXTEND, "Present (extend)");
 
     /// <summary>
-    /// The attached monitors in physical pixels, whatever the process's DPI awareness: the
-    /// position and size come from the monitor's current display mode. Monitors are listed in
-    /// enumeration order.
+    /// The attached monitors in the process's own coordinates (GetMonitorInfo's rcMonitor), the
+    /// ones SetWindowPos and GetWindowRect use. Monitors are listed in enumeration order.
     /// </summary>
     public static List<MonitorRect> GetMonitors()
     {
@@ -93,21 +92,8 @@ public static class DisplayService
                 if (!NativeMethods.GetMonitorInfo(hMonitor, ref info))
                     return true;
 
-                var bounds = info.rcMonitor; // DPI-virtualised; replaced by the physical mode below
-                var mode = new NativeMethods.DEVMODE { dmSize = (ushort)Marshal.SizeOf<NativeMethods.DEVMODE>() };
-                if (NativeMethods.EnumDisplaySettings(info.szDevice, NativeMethods.ENUM_CURRENT_SETTINGS, ref mode))
-                {
-                    bounds = new NativeMethods.RECT
-                    {
-                        Left = mode.dmPosition.X,
-                        Top = mode.dmPosition.Y,
-                        Right = mode.dmPosition.X + (int)mode.dmPelsWidth,
-                        Bottom = mode.dmPosition.Y + (int)mode.dmPelsHeight,
-                    };
-                }
-
                 var isPrimary = (info.dwFlags & NativeMethods.MONITORINFOF_PRIMARY) != 0;
-                monitors.Add(new MonitorRect(info.szDevice, bounds, isPrimary));
+                monitors.Add(new MonitorRect(info.szDevice, info.rcMonitor, isPrimary));
                 return true;
             },
             IntPtr.Zero);
