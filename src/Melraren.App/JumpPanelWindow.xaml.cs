@@ -49,7 +49,7 @@ public partial class JumpPanelWindow : Window
     /// </summary>
     private void PositionOnPrimaryMonitor()
     {
-        var workArea = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea;
+        var workArea = SystemParameters.WorkArea;
         Left = workArea.Left + (workArea.Width - Width) / 2;
         Top = workArea.Top + (workArea.Height - Height) / 2;
     }
