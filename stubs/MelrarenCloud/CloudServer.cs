@@ -1,7 +1,7 @@
 // A stand-in for the Melraren Cloud server (the control plane), for runs and tests: the device API
 // that MelrarenApiClient calls (v1/...) and a small unauthenticated dashboard side (dashboard/...)
 // so a run can pair, assign decks and videos, queue commands and read back what a device reported.
-// All state lives in memory; each CloudServer.Create starts with fresh state. Contract: DESIGN.md.
+// All state lives in memory; each CloudServer.Create starts with fresh state. Contract: MelrarenApiClient.
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.WebUtilities;

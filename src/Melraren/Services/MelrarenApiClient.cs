@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace Melraren.Services;
 
 /// <summary>
-/// Device-side client of the Melraren Cloud control plane (contract in DESIGN.md): pairing,
+/// Device-side client of the Melraren Cloud control plane: pairing,
 /// heartbeat, events, logs, commands, settings seed, deck and media downloads, slide map and
 /// thumbnails. JSON is snake_case; the device token goes in a bearer header. A non-2xx reply
 /// throws <see cref="HttpRequestException"/> with its status code and the server's error text.
