@@ -11,13 +11,16 @@ namespace Melraren.Services;
 /// </summary>
 public sealed class SlideLabelStore
 {
+    /// <summary>The labels file's name in the content folder; saves go through FileName + ".tmp".</summary>
+    public const string FileName = "slide_labels.json";
+
     private readonly string _path;
     private readonly object _gate = new();
     private Dictionary<string, List<string>> _labels = new();
 
     public SlideLabelStore(string contentFolder)
     {
-        _path = Path.Combine(contentFolder, "slide_labels.json");
+        _path = Path.Combine(contentFolder, FileName);
         Load();
     }
 

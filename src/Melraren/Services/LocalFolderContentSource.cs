@@ -127,7 +127,7 @@ public sealed class LocalFolderContentSource : IContentSource, IDisposable
     private void OnFolderChanged(object sender, FileSystemEventArgs e)
     {
         // SlideLabelStore's writes (labels file and its temp file) don't change the deck.
-        if (e.Name is "slide_labels.json" or "slide_labels.json.tmp") return;
+        if (e.Name is SlideLabelStore.FileName or SlideLabelStore.FileName + ".tmp") return;
         DeckChanged?.Invoke();
     }
 
