@@ -17,8 +17,8 @@ public static class Program
 
     /// <summary>
     /// One-time data move across the SwitchCast -> Melraren rename. Copies files that don't
-    /// exist yet (files are never overwritten), then deletes the old folder; if the delete
-    /// fails it is simply retried on the next launch.
+    /// exist yet (files are never overwritten), then deletes the old folder once every file is
+    /// there; if a copy or the delete fails it is simply retried on the next launch.
     /// </summary>
     private static void MigratePreRenameData()
     {
@@ -30,7 +30,11 @@ public static class Program
             if (!Directory.Exists(legacy))
                 return;
 
-            CopyMissing(legacy, current);
+            if (!CopyMissing(legacy, current))
+            {
+                Log.Warn("Some app data could not be copied from the SwitchCast folder - keeping it, will retry next launch.");
+                return;
+            }
             try
             {
                 Directory.Delete(legacy, recursive: true);
@@ -47,17 +51,19 @@ public static class Program
         }
     }
 
-    private static void CopyMissing(string from, string to)
+    private static bool CopyMissing(string from, string to)
     {
+        bool complete = true;
         Directory.CreateDirectory(to);
         foreach (string file in Directory.GetFiles(from))
         {
             string dst = Path.Combine(to, Path.GetFileName(file));
             if (!File.Exists(dst))
-                try { File.Copy(file, dst); } catch { }
+                try { File.Copy(file, dst); } catch { complete = false; }
         }
         foreach (string dir in Directory.GetDirectories(from))
-            CopyMissing(dir, Path.Combine(to, Path.GetFileName(dir)));
+            complete &= CopyMissing(dir, Path.Combine(to, Path.GetFileName(dir)));
+        return complete;
     }
 
     /// <summary>
