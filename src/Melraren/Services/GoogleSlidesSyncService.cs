@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Download;
 using Google.Apis.Drive.v3;
 using Google.Apis.Requests;
 using Google.Apis.Services;
@@ -129,7 +130,9 @@ public sealed class GoogleSlidesSyncService : ISlideSyncService, IDisposable
 
         Report("Downloading presentation…");
         using var pdfStream = new MemoryStream();
-        await drive.Files.Export(presentationId, "application/pdf").DownloadAsync(pdfStream);
+        var pdfDownload = await drive.Files.Export(presentationId, "application/pdf").DownloadAsync(pdfStream);
+        if (pdfDownload.Status != DownloadStatus.Completed)
+            throw pdfDownload.Exception ?? new IOException("Presentation download did not complete.");
         pdfStream.Position = 0;
 
         // 2. Rasterize into a fresh deck folder (named by UTC timestamp)
@@ -232,8 +235,11 @@ public sealed class GoogleSlidesSyncService : ISlideSyncService, IDisposable
                 var destPath = Path.Combine(deckDir, fileName);
 
                 Report($"Downloading video for slide {i + 1}…");
+                IDownloadProgress download;
                 await using (var fs = File.Create(destPath))
-                    await drive.Files.Get(video.Id).DownloadAsync(fs);
+                    download = await drive.Files.Get(video.Id).DownloadAsync(fs);
+                if (download.Status != DownloadStatus.Completed)
+                    throw download.Exception ?? new IOException("Video download did not complete.");
 
                 result[i] = new DeckVideo(fileName, Mute: video.VideoProperties?.Mute ?? false);
             }
