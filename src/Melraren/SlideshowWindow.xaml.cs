@@ -438,7 +438,12 @@ public partial class SlideshowWindow : Window
                 _currentIndex = 0;
 
             DeckLoaded?.Invoke();
-            ShowCurrentSlide();
+            // Hidden for Mirror mode: playback stays stopped until ResumePlayback, which starts a
+            // video slide itself; an image slide is still put up so the window reopens on it.
+            if (IsVisible || _deck[_currentIndex].Type == SlideType.Image)
+                ShowCurrentSlide();
+            if (!IsVisible)
+                _autoplayTimer.Stop();
         }
         catch (Exception ex)
         {
