@@ -24,7 +24,7 @@ public static class SlideThumbSyncService
         try
         {
             // Source of truth = the local playlist file (already updated by the deck sync).
-            var deckPath = Path.Combine(Path.Combine(contentFolder, "decks", deckFolderName), "deck.json");
+            var deckPath = Path.Combine(contentFolder, "decks", deckFolderName, "deck.json");
             if (!File.Exists(deckPath))
             {
                 return;
@@ -54,7 +54,7 @@ public static class SlideThumbSyncService
                 return;
             }
 
-            await api.PushDeckSlidesAsync(deckId, rev, slides.Select(s => (object)new
+            await api.PushDeckSlidesAsync(deckId, rev, slides.Select(s => new
             {
                 position = s.Position,
                 fingerprint = s.Fp,

@@ -103,7 +103,7 @@ public static class StartupService
     {
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(SchtasksPath, "/Query /TN \"Melraren\"")
+            using var process = Process.Start(new ProcessStartInfo(SchtasksPath, $"/Query /TN \"{TaskName}\"")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,

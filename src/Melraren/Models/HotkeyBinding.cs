@@ -63,7 +63,7 @@ public sealed record HotkeyBinding(bool Ctrl, bool Shift, bool Alt, int VirtualK
             char c = token[0];
             if (c >= '0' && c <= '9')
             {
-                key = (Key)((int)Key.D0 + (token[0] - '0')); // "5" -> Key.D5
+                key = Key.D0 + (c - '0'); // "5" -> Key.D5
                 return true;
             }
         }
@@ -73,8 +73,8 @@ public sealed record HotkeyBinding(bool Ctrl, bool Shift, bool Alt, int VirtualK
 
     /// <summary>"D5" -> "5"; everything else (Key.M -> "M") reads the same either way.</summary>
     public static string FormatKey(Key key) =>
-        (int)key >= (int)Key.D0 && (int)key <= (int)Key.D9
-            ? ((char)('0' + ((int)key - (int)Key.D0))).ToString()
+        key >= Key.D0 && key <= Key.D9
+            ? ((char)('0' + (key - Key.D0))).ToString()
             : key.ToString();
 
     /// <summary>Canonical text: "Ctrl+Shift+Alt+M".</summary>

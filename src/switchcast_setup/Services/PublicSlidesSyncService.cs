@@ -114,7 +114,7 @@ public sealed class PublicSlidesSyncService : ISlideSyncService, IDisposable
         }
 
         byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-        if (bytes.Length < 8 || bytes[0] != (byte)'%' || bytes[1] != (byte)'P')
+        if (bytes.Length < 8 || bytes[0] != '%' || bytes[1] != 'P')
         {
             string how = "The download wasn't a PDF - the deck is probably not link-shared. "
                        + "Share → General access → \"Anyone with the link\" (Viewer).";
@@ -141,8 +141,7 @@ public sealed class PublicSlidesSyncService : ISlideSyncService, IDisposable
                 Report,
                 (done, total) => Progress?.Invoke(done, total));
 
-            var newState = new SyncState { FileId = fileId!, PdfSha256 = hash };
-            SaveState(newState);
+            SaveState(new SyncState { FileId = fileId, PdfSha256 = hash });
             Report($"Synced {count} slides from the shared link.");
             return new SyncResult(true, true, $"Synced {count} slides.");
         }
