@@ -24,9 +24,9 @@ public static class Program
     {
         try
         {
-            string roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string legacy = Path.Combine(roaming, "SwitchCast");
-            string current = Path.Combine(roaming, "Melraren");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string legacy = Path.Combine(localAppData, "SwitchCast");
+            string current = Path.Combine(localAppData, "Melraren");
             if (!Directory.Exists(legacy))
                 return;
 

@@ -198,21 +198,21 @@ public partial class SettingsWindow : Window
 
         var bindings = new[]
         {
-            (Name: "Mirror", MirrorHotkeyBox.Text.Trim()),
-            (Name: "Present", PresentHotkeyBox.Text.Trim()),
-            (Name: "Jump-to-slide", JumpHotkeyBox.Text.Trim()),
-            (Name: "Emergency stop", EmergencyHotkeyBox.Text.Trim()),
+            (Name: "Mirror", Combo: MirrorHotkeyBox.Text.Trim()),
+            (Name: "Present", Combo: PresentHotkeyBox.Text.Trim()),
+            (Name: "Jump-to-slide", Combo: JumpHotkeyBox.Text.Trim()),
+            (Name: "Emergency stop", Combo: EmergencyHotkeyBox.Text.Trim()),
         };
         foreach (var binding in bindings)
         {
-            if (!HotkeyBinding.TryParse(binding.Item2, out _))
+            if (!HotkeyBinding.TryParse(binding.Combo, out _))
             {
                 error = $"The {binding.Name} hotkey isn't valid - click its box and press a combination including Ctrl, Shift or Alt.";
                 return false;
             }
         }
 
-        if (bindings.Select(b => b.Item2.ToLowerInvariant()).Distinct().Count() != bindings.Length)
+        if (bindings.Select(b => b.Combo.ToLowerInvariant()).Distinct().Count() != bindings.Length)
         {
             error = "Two hotkeys have the same key combination - they must all be different.";
             return false;
@@ -426,16 +426,16 @@ public partial class SettingsWindow : Window
         if (wipe)
         {
             var root = Path.GetDirectoryName(Log.LogDir)!;
-            foreach (var dir in new[] { _config.EffectiveContentFolder,
-                                         Path.Combine(root, "clouddeck_state.json"),
-                                         Path.Combine(root, "publiclink_state.json") })
+            foreach (var path in new[] { _config.EffectiveContentFolder,
+                                          Path.Combine(root, "clouddeck_state.json"),
+                                          Path.Combine(root, "publiclink_state.json") })
             {
                 try
                 {
-                    if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
-                    else if (File.Exists(dir)) File.Delete(dir);
+                    if (Directory.Exists(path)) Directory.Delete(path, recursive: true);
+                    else if (File.Exists(path)) File.Delete(path);
                 }
-                catch (Exception ex) { Log.Error($"Wipe of '{dir}' failed", ex); }
+                catch (Exception ex) { Log.Error($"Wipe of '{path}' failed", ex); }
             }
 
             // Fresh config with defaults.

@@ -236,8 +236,8 @@ public partial class SlideshowWindow : Window
         // The window's centre must lie on the monitor and its size must (nearly) match it; a few
         // pixels of slack are allowed on both width and height.
         var widthOk = r.Right - r.Left >= monitor.Width - 4;
-        var heightSane = r.Bottom - r.Top >= monitor.Height - 4;
-        return inside && widthOk && heightSane;
+        var heightOk = r.Bottom - r.Top >= monitor.Height - 4;
+        return inside && widthOk && heightOk;
     }
 
     private string DescribeWindowRect()

@@ -36,7 +36,7 @@ public static class SlideThumbSyncService
                 return;
             }
 
-            var slides = new List<(int Position, string Fp, string Type, string AbsPath)>();
+            var slides = new List<(int Position, string Fingerprint, string Type, string AbsPath)>();
             for (var i = 0; i < manifest.Items.Count; i++)
             {
                 var item = manifest.Items[i];
@@ -57,17 +57,17 @@ public static class SlideThumbSyncService
             await api.PushDeckSlidesAsync(deckId, rev, slides.Select(s => new
             {
                 position = s.Position,
-                fingerprint = s.Fp,
+                fingerprint = s.Fingerprint,
                 type = s.Type,
             }));
 
             var missing = await api.CheckThumbsAsync(
-                slides.Where(s => s.Type == "image").Select(s => s.Fp));
-            foreach (var slide in slides.Where(s => s.Type == "image" && missing.Contains(s.Fp)))
+                slides.Where(s => s.Type == "image").Select(s => s.Fingerprint));
+            foreach (var slide in slides.Where(s => s.Type == "image" && missing.Contains(s.Fingerprint)))
             {
                 try
                 {
-                    await api.UploadThumbAsync(slide.Fp, MakeThumb(slide.AbsPath));
+                    await api.UploadThumbAsync(slide.Fingerprint, MakeThumb(slide.AbsPath));
                 }
                 catch (Exception ex)
                 {

@@ -115,7 +115,7 @@ public partial class ActivationWindow : Window
         try
         {
             var api = new MelrarenApiClient(null);
-            var reg = await api.RegisterAsync(EmailBox.Text.Trim(), PasswordBox2.Password, Environment.MachineName, null, "presenter");
+            var reg = await api.RegisterAsync(EmailBox.Text.Trim(), PasswordBox.Password, Environment.MachineName, null, "presenter");
             var authed = new MelrarenApiClient(reg.DeviceToken);
             var me = await authed.GetMeAsync();
             CompleteActivation(reg.DeviceToken, reg.DeviceId, me.Device);

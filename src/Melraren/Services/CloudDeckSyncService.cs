@@ -117,10 +117,10 @@ namespace Melraren.Services
         // Keep at most CacheSize cached decks, the active one always among them; drop the least recently used.
         static void EvictBeyondCache(CacheState state, string contentFolder)
         {
-            var dropable = state.Decks.Where(kv => kv.Key != state.ActiveDeckId)
+            var droppable = state.Decks.Where(kv => kv.Key != state.ActiveDeckId)
                 .OrderBy(kv => kv.Value.LastUsedUtc).ToList();
             var excess = Math.Max(0, state.Decks.Count - CacheSize);
-            foreach (var (deckId, entry) in dropable.Take(excess))
+            foreach (var (deckId, entry) in droppable.Take(excess))
             {
                 try { Directory.Delete(Path.Combine(contentFolder, "decks", entry.Folder), true); } catch { }
                 state.Decks.Remove(deckId);

@@ -190,12 +190,12 @@ public sealed class WindowCatcherService : IDisposable
             return; // already on primary, nothing to do
 
         // Move to the primary screen's TOP-LEFT, NOT centered.
-        var workArea = primaryScreen.Bounds;
+        var primaryBounds = primaryScreen.Bounds;
         var ok = NativeMethods.SetWindowPos(
             hwnd,
             IntPtr.Zero,
-            workArea.Left + 50,           // 50 px offset so it's visible (not at the very corner)
-            workArea.Top + 50,
+            primaryBounds.Left + 50,      // 50 px offset so it's visible (not at the very corner)
+            primaryBounds.Top + 50,
             0,
             0,
             NativeMethods.SWP_NOSIZE
@@ -206,10 +206,10 @@ public sealed class WindowCatcherService : IDisposable
         {
             var err = Marshal.GetLastWin32Error();
             // Resolve class name only for diagnostics - cheap on failure path.
-            var cn = new StringBuilder(256);
-            NativeMethods.GetClassName(hwnd, cn, cn.Capacity);
+            var className = new StringBuilder(256);
+            NativeMethods.GetClassName(hwnd, className, className.Capacity);
             Log.Warn(
-                $"SetWindowPos failed on hwnd {hwnd} (class: {cn}) - Win32 error: {err} (0 usually means UIPI/elevation)");
+                $"SetWindowPos failed on hwnd {hwnd} (class: {className}) - Win32 error: {err} (0 usually means UIPI/elevation)");
         }
     }
 
