@@ -182,7 +182,7 @@ public sealed partial class CloudSyncService : IDisposable
         _contentTimer?.Dispose();
         _config.Cloud = new CloudConfig();  // forget this device's cloud identity
         AppConfigService.Save(_config);
-        UnpairedRemotely?.Invoke();         // MainWindow swaps the slideshow for the gate
+        UnpairedRemotely?.Invoke();         // App relaunches into the pairing window
     }
 
     /// <summary>

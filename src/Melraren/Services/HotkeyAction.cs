@@ -37,7 +37,7 @@ public interface IContentSource
 }
 
 /// <summary>
-/// The cloud sync contract. Status text is exposed through
+/// The Google Slides sync contract. Status text is exposed through
 /// <see cref="StatusChanged"/>.
 /// </summary>
 public interface ISlideSyncService : System.IDisposable

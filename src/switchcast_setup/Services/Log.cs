@@ -4,7 +4,7 @@ namespace Melraren.Services;
 
 /// <summary>
 /// Tiny file logger. All Switchcast diagnostics — breakages, recoveries, startup
-/// state — go to %LocalAppData%\Kiozen\logs\switchcast.log so anything that
+/// state — go to %LocalAppData%\Melraren\logs\switchcast.log so anything that
 /// misbehaves leaves a trace instead of failing silently.
 /// </summary>
 public static class Log
