@@ -269,7 +269,7 @@ public partial class SettingsWindow : Window
                 ElevatedStartupCheck.IsChecked = currentMode == StartupMode.Elevated;
             }
         }
-        _config.StartupOptOut = !wantsStartup;
+        _config.StartupOptOut = RunAtStartupCheck.IsChecked != true;
 
         AppConfigService.Save(_config);
         Saved?.Invoke(_config);

@@ -49,6 +49,7 @@ public partial class SlideshowWindow : Window
     // Hard cap on placement corrections per settle run; after that the settle gives up.
     private const int MaxCorrections = 5;
     private DispatcherTimer? _settleTimer;
+    private DispatcherTimer? _pictureGrace;
     private int _settleAttempts;
     private int _guardRemaining;
     private int _corrections;
@@ -252,6 +253,7 @@ public partial class SlideshowWindow : Window
     {
         StopSettling();
         _resumePending = false;
+        _pictureGrace?.Stop();
 
         _autoplayTimer.Stop(); // nothing to tick on while we're parked - restarted by ResumePlayback
 
@@ -346,7 +348,7 @@ public partial class SlideshowWindow : Window
             if (_resumePending)
             {
                 _resumePending = false;
-                var pictureGrace = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                var pictureGrace = _pictureGrace = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 pictureGrace.Tick += (_, _) =>
                 {
                     pictureGrace.Stop();

@@ -287,7 +287,7 @@ public sealed partial class CloudSyncService : IDisposable
         }
         changed |= Apply(_config.StartSlideshowOnLaunch, s.StartOnLaunch, v => _config.StartSlideshowOnLaunch = v);
         changed |= Apply(_config.MuteAllVideos, s.MuteVideos, v => _config.MuteAllVideos = v);
-        changed |= Apply(_config.DefaultSlideDurationSeconds, s.SlideSeconds, v => _config.DefaultSlideDurationSeconds = Math.Clamp(v, 1, 3600));
+        changed |= Apply(_config.DefaultSlideDurationSeconds, s.SlideSeconds is { } sec ? Math.Clamp(sec, 1, 3600) : (int?)null, v => _config.DefaultSlideDurationSeconds = v);
         changed |= Apply(_config.CursorLockEnabled, s.CursorLock, v => _config.CursorLockEnabled = v);
         changed |= Apply(_config.WindowCatcherEnabled, s.WindowCatcher, v => _config.WindowCatcherEnabled = v);
         changed |= Apply(_config.AutoUpdate, s.AutoUpdate, v => _config.AutoUpdate = v);
@@ -334,14 +334,15 @@ public sealed partial class CloudSyncService : IDisposable
 
     private async Task ProcessCommandsAsync(List<MelrarenApiClient.CommandDto> commands)
     {
-        var fresh = commands.Where(cmd => _handledCommands.Add(cmd.Id)).ToList();
+        List<MelrarenApiClient.CommandDto> fresh;
+        lock (_handledCommands) fresh = commands.Where(cmd => _handledCommands.Add(cmd.Id)).ToList();
         if (fresh.Count == 0) return;
 
         try { await _api.AckCommandsAsync(fresh.Select(cmd => cmd.Id)); }
         catch (Exception ex)
         {
             // Un-dedupe so the control plane's next retry re-delivers and we re-ack.
-            foreach (var cmd in fresh) _handledCommands.Remove(cmd.Id);
+            lock (_handledCommands) foreach (var cmd in fresh) _handledCommands.Remove(cmd.Id);
             Log.Info("Command ack failed (will retry next heartbeat): " + ex.Message);
             return;   // executing an unacked command risks duplicates
         }
@@ -361,7 +362,7 @@ public sealed partial class CloudSyncService : IDisposable
                     UpdateNowRequested?.Invoke();
                     break;
                 case "upload_logs":
-                    _ = UploadLogsNowAsync();
+                    _ = UploadLogsNowAsync().ContinueWith(t => Log.Error("Log upload failed", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 default:
                     // Never a silent drop.

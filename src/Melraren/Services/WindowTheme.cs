@@ -12,12 +12,12 @@ namespace Melraren.Services;
 public static class WindowTheme
 {
     /// <summary>
-    /// Applies the dark title bar now if the window is already loaded,
-    /// otherwise once its HWND is created.
+    /// Applies the dark title bar now if the window's HWND already exists,
+    /// otherwise once it is created.
     /// </summary>
     public static void ApplyDark(Window window)
     {
-        if (window.IsLoaded)
+        if (new WindowInteropHelper(window).Handle != IntPtr.Zero)
         {
             Apply(window);
             return;
