@@ -39,7 +39,7 @@ public sealed class SlideLabelStore
         var read = fs.Read(buf, 0, buf.Length);
         hasher.TransformBlock(buf, 0, read, null, 0);
 
-        if (fs.Length > 2 * buf.Length)
+        if (fs.Length > buf.Length)
         {
             fs.Seek(-buf.Length, SeekOrigin.End);
             read = fs.Read(buf, 0, buf.Length);
@@ -87,8 +87,8 @@ public sealed class SlideLabelStore
                                 .Where(l => l.Length > 0)
                                 .Distinct(StringComparer.OrdinalIgnoreCase)
                                 .ToList();
-                var existing = _labels.TryGetValue(fingerprint, out var cur) ? cur : null;
-                if (existing is not null && existing.Count == set.Count &&
+                var existing = _labels.TryGetValue(fingerprint, out var cur) ? cur : new List<string>();
+                if (existing.Count == set.Count &&
                     !existing.Except(set, StringComparer.OrdinalIgnoreCase).Any())
                 {
                     continue;   // identical

@@ -199,9 +199,9 @@ public static class StartupService
 
             return success;
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
-            // ERROR_CANCELLED (declined UAC) lands here - not a crash worth Log.Warn's noise.
+            // ERROR_CANCELLED (1223, declined UAC) lands here - not a crash worth Log.Warn's noise.
             Log.Info("Elevation declined by user.");
             return false;
         }
