@@ -93,7 +93,7 @@ public sealed class PublicSlidesSyncService : ISlideSyncService, IDisposable
         string? fileId = ParseFileId(_config.PublicLink);
         if (fileId == null)
         {
-            string why = _config.PublicLink.Contains("/d/e/")
+            string why = _config.PublicLink?.Contains("/d/e/", StringComparison.OrdinalIgnoreCase) == true
                 ? "That's a \"Publish to the web\" link, which can't be used. In Google Slides use Share → set General access to \"Anyone with the link\" (Viewer) → Copy link."
                 : "The link doesn't look like a Google Slides share link.";
             Report(why);
